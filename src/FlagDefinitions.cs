@@ -351,8 +351,8 @@ internal sealed class FlagDefinitions
     /// Each variant needs a string key; rollout_percentage, when present, must be a non-negative
     /// integer.
     /// </summary>
-    static bool VariantsReadable(IList<JsonNode?> variants) => variants.All(v => v is JsonObject
-        && Text(v["key"]) != null && (!v.ContainsKey("rollout_percentage") || U64(v["rollout_percentage"]).HasValue));
+    static bool VariantsReadable(IList<JsonNode?> variants) => variants.All(v => v is JsonObject o
+        && Text(o["key"]) != null && (!o.ContainsKey("rollout_percentage") || U64(o["rollout_percentage"]).HasValue));
     /// <summary>
     /// type and operator, when present, must be strings, so an explicit null fails; defaults are
     /// person and exact, and any other type is unreadable.

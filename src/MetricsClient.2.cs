@@ -24,6 +24,10 @@ public sealed class MetricsOptions
     public TimeSpan Timeout { get; set; } = TimeSpan.FromMilliseconds(Contract.Number("delivery", "request_timeout_ms"));
     /// <summary>Retry limit for retryable delivery outcomes.</summary>
     public int MaxRetries { get; set; } = Contract.Number("delivery", "max_retries");
+    /// <summary>Evaluate flags locally from definitions; needs a key starting with msk_.</summary>
+    public bool LocalFlags { get; set; }
+    /// <summary>Wait between loads of local flag definitions; at least one second.</summary>
+    public TimeSpan FlagRefreshInterval { get; set; } = TimeSpan.FromMilliseconds(Contract.Number("flags", "refresh_interval_ms"));
     /// <summary>Release identifier attached to every event.</summary>
     public string? Release { get; set; }
     /// <summary>Enable SDK diagnostic logging.</summary>
@@ -95,6 +99,8 @@ public sealed class FlagOptions
     public object? GroupProperties { get; set; }
     /// <summary>Value for a missing or rejected flag.</summary>
     public JsonNode? Default { get; set; } = JsonValue.Create(false);
+    /// <summary>Ask the service even when local evaluation is enabled.</summary>
+    public bool Remote { get; set; }
 }
 
 /// <summary>Optional values read from the current attribution scope when the ordinary capture overload is used.</summary>

@@ -4,7 +4,7 @@ namespace Mode.Metrics;
 
 /// <summary>One sanitized HTTP request.</summary>
 public sealed record MetricsRequest(Uri Uri, byte[] Body, bool Gzip, string UserAgent)
-{ public string Method { get; init; } = "POST"; }
+{ public string Method { get; init; } = "POST"; public string? Authorization { get; init; } }
 
 /// <summary>HTTP status, optional wait interval from Retry-After, and the response body.</summary>
 public sealed record MetricsResponse(int Status, string? RetryAfter = null, string? Body = null);
@@ -30,6 +30,7 @@ internal sealed class HttpTransport : IMetricsTransport, IDisposable
             if (request.Gzip) message.Content.Headers.ContentEncoding.Add("gzip");
         }
         message.Headers.TryAddWithoutValidation("User-Agent", request.UserAgent);
+        if (request.Authorization is not null) message.Headers.TryAddWithoutValidation("Authorization", request.Authorization);
         using var response = await client.SendAsync(message, cancellationToken).ConfigureAwait(false);
         // Only the first Retry-After value is kept, unparsed.
         var retry = response.Headers.TryGetValues("Retry-After", out var values) ? values.FirstOrDefault() : null;
