@@ -1409,10 +1409,11 @@ public sealed class MetricsClient : IAsyncDisposable
 
                             if (action != "retry")
                             {
-                                // Rejected batches are logged but not added to DroppedCount.
+                                // Rejected batches are logged and added to DroppedCount.
                                 if (action == "drop")
                                 {
                                     Log("Mode Metrics dropped a rejected batch");
+                                    Interlocked.Add(ref dropped, items.Length);
                                 }
                                 break;
                             }
