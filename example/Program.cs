@@ -44,7 +44,7 @@ client.Reset();
 client.Capture("user-1", "after_reset");
 
 var local = new MetricsClient(new MetricsOptions { Key = localKey, Host = host, LocalFlags = true });
-foreach (var (name, metrics, options) in new[] { ("remote", client, new FlagOptions()), ("local", local, new FlagOptions()), ("remote, Remote = true", local, new FlagOptions { Remote = true }) })
+foreach (var (name, metrics, options) in new[] { ("remote", client, new FlagOptions()), ("local", local, new FlagOptions()), ("local client, Remote = true", local, new FlagOptions { Remote = true }) })
 {
     Console.WriteLine($"{name} flags: {(await metrics.FlagsAsync("user-1", options)).ToJsonString()}");
     Console.WriteLine($"{name} flag pricing-page: {await metrics.FlagAsync("pricing-page", "user-1", options)}");
