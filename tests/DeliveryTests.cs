@@ -89,11 +89,12 @@ public class DeliveryTests
     [Fact]
     public async Task BeforeSendMayDropOrRewriteButItsResultIsRevalidatedAndCleaned()
     {
-        var client = transport.Client(o => o.BeforeSend = wire => wire["event"]!.GetValue<string>() switch
+        var client = transport.Client(o => o.BeforeSend = wire =>
         {
-            "drop" => null,
-            "broken" => new JsonObject { ["event"] = "broken" },
-            _ => wire.Also(w => w["properties"]!["auth_token"] = "t"),
+            if (wire["event"]!.GetValue<string>() == "drop") return null;
+            if (wire["event"]!.GetValue<string>() == "broken") return new JsonObject { ["event"] = "broken" };
+            wire["properties"]!["auth_token"] = "t";
+            return wire;
         });
         foreach (var name in new[] { "drop", "broken", "kept" }) client.Capture("user-1", name);
         await client.FlushAsync();
@@ -123,9 +124,4 @@ public class DeliveryTests
         Assert.Equal(2, transport.Requests.Count);
         await client.ShutdownAsync();
     }
-}
-
-internal static class JsonObjectExtensions
-{
-    public static JsonObject Also(this JsonObject value, Action<JsonObject> change) { change(value); return value; }
 }
