@@ -125,7 +125,7 @@ public static class Cleaner {
         var bytes = System.Text.Encoding.UTF8.GetBytes(value);
         using var result = new System.IO.MemoryStream();
         for (var i = 0; i < bytes.Length; i++) {
-            if (bytes[i] == '%' && i + 2 < bytes.Length && byte.TryParse(System.Text.Encoding.ASCII.GetString(bytes, i + 1, 2), NumberStyles.HexNumber, null, out var decoded)) {
+            if (bytes[i] == '%' && i + 2 < bytes.Length && byte.TryParse(System.Text.Encoding.ASCII.GetString(bytes, i + 1, 2), NumberStyles.AllowHexSpecifier, null, out var decoded)) {
                 result.WriteByte(decoded);
                 i += 2;
             } else { result.WriteByte(bytes[i]); }

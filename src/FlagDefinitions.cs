@@ -495,7 +495,7 @@ internal sealed class FlagDefinitions
         if (n >= 0 && decimalPoint <= 16) out_.Append(significant).Append('0', n).Append(".0");
         else if (decimalPoint > 0 && decimalPoint <= 16) out_.Append(significant, 0, decimalPoint)
             .Append('.').Append(significant, decimalPoint, k - decimalPoint);
-        else if (decimalPoint > -5 && decimalPoint <= 0) out_.Append("0.").Append('0', -decimalPoint).Append(significant);
+        else if (decimalPoint > -4 && decimalPoint <= 0) out_.Append("0.").Append('0', -decimalPoint).Append(significant);
         else
         {
             // Exponent form without padding: 1e20 gives "1e+20" and 1e-6 gives "1e-6".

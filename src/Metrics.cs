@@ -50,7 +50,7 @@ public static class Cleaner
             // Decoding works on UTF-8 bytes so that multi-byte escapes like "%C3%A9" come back
             // together as one character. A '%' without two hex digits after it is copied
             // unchanged.
-            if (bytes[i] == '%' && i + 2 < bytes.Length && byte.TryParse(Encoding.ASCII.GetString(bytes, i + 1, 2), NumberStyles.HexNumber, null, out var decoded)) { output.WriteByte(decoded); i += 2; }
+            if (bytes[i] == '%' && i + 2 < bytes.Length && byte.TryParse(Encoding.ASCII.GetString(bytes, i + 1, 2), NumberStyles.AllowHexSpecifier, null, out var decoded)) { output.WriteByte(decoded); i += 2; }
             else output.WriteByte(bytes[i]);
         }
         return Encoding.UTF8.GetString(output.ToArray());
