@@ -489,22 +489,22 @@ internal sealed class FlagDefinitions
         int decimalPoint = exponent + whole.Length - (combined.Length - trimmedLeft.Length);
         string significant = trimmedLeft.TrimEnd('0');
         int k = significant.Length, n = decimalPoint - k;
-        var out_ = new StringBuilder(number < 0 ? "-" : "");
+        var result = new StringBuilder(number < 0 ? "-" : "");
         // 1e15 prints as 1 with 15 zeros and ".0"; 1.5 takes the second branch; 0.0001 the third
         // as "0.0001".
-        if (n >= 0 && decimalPoint <= 16) out_.Append(significant).Append('0', n).Append(".0");
-        else if (decimalPoint > 0 && decimalPoint <= 16) out_.Append(significant, 0, decimalPoint)
+        if (n >= 0 && decimalPoint <= 16) result.Append(significant).Append('0', n).Append(".0");
+        else if (decimalPoint > 0 && decimalPoint <= 16) result.Append(significant, 0, decimalPoint)
             .Append('.').Append(significant, decimalPoint, k - decimalPoint);
-        else if (decimalPoint > -4 && decimalPoint <= 0) out_.Append("0.").Append('0', -decimalPoint).Append(significant);
+        else if (decimalPoint > -4 && decimalPoint <= 0) result.Append("0.").Append('0', -decimalPoint).Append(significant);
         else
         {
             // Exponent form without padding: 1e20 gives "1e+20" and 1e-6 gives "1e-6".
-            out_.Append(significant[0]);
-            if (k > 1) out_.Append('.').Append(significant, 1, k - 1);
-            out_.Append('e').Append(decimalPoint - 1 > 0 ? "+" : "")
+            result.Append(significant[0]);
+            if (k > 1) result.Append('.').Append(significant, 1, k - 1);
+            result.Append('e').Append(decimalPoint - 1 > 0 ? "+" : "")
                 .Append((decimalPoint - 1).ToString(CultureInfo.InvariantCulture));
         }
-        return out_.ToString();
+        return result.ToString();
     }
 
     // Canonical sorted-key JSON for fallback dependency values.

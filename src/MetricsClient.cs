@@ -132,9 +132,9 @@ public sealed class MetricsClient : IAsyncDisposable
 
         // Keeps the interval within the largest period System.Threading.Timer accepts, so a huge
         // configured value cannot make the timer constructor throw.
-        if (this.options.FlushInterval.TotalMilliseconds > 4_294_967_294)
+        if (this.options.FlushInterval.TotalMilliseconds > uint.MaxValue - 1)
         {
-            this.options.FlushInterval = TimeSpan.FromMilliseconds(4_294_967_294);
+            this.options.FlushInterval = TimeSpan.FromMilliseconds(uint.MaxValue - 1);
         }
 
         var transportUrlIsValid = Uri.TryCreate(
