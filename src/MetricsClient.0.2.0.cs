@@ -169,7 +169,7 @@ public sealed class MetricsClient : IAsyncDisposable
             var call = captureOptions ?? new CaptureOptions();
             // A caller-supplied Uuid must itself be version 7 with variant 8-b; otherwise the
             // event is dropped silently.
-            if (call.Uuid != null && (Guid.Parse(call.Uuid.Value.ToString()).ToString()[14] != '7' || "89ab".IndexOf(Guid.Parse(call.Uuid.Value.ToString()).ToString()[19]) < 0)) return;
+            if (call.Uuid != null && (call.Uuid.Value.ToString()[14] != '7' || "89ab".IndexOf(call.Uuid.Value.ToString()[19]) < 0)) return;
             JsonObject item;
             // Registered properties go first, then request properties, then the route, then call
             // properties, so later sources win on key clashes.
@@ -181,8 +181,7 @@ public sealed class MetricsClient : IAsyncDisposable
             // The geoip flag is forced from options after merging, so a user property cannot
             // override it.
             if (!(call.Geoip ?? options.Geoip)) item[Contract.Property("geoip_disable")] = true; else item.Remove(Contract.Property("geoip_disable"));
-            var itemContext = request?.Context.DeepClone() as JsonObject ?? new JsonObject();
-            var context = itemContext;
+            var context = request?.Context.DeepClone() as JsonObject ?? new JsonObject();
             context["library"] = Contract.Library;
             context["library_version"] = Version;
             // Platform falls back to "server" unless the call names one.
